@@ -40,10 +40,10 @@ namespace SPSInstaller
                         foreach (string arg in e.Args)
                         {
                             // An argument without '=' makes this index throw, so the outer catch
-                            // logs it and the install is skipped. Anything after a second '=' is
-                            // dropped.
+                            // logs it and the install is skipped. The value is everything after the
+                            // first '=', so a key with base64 padding stays whole.
                             string key = arg.Split('=')[0];
-                            string value = arg.Split('=')[1];
+                            string value = arg.Split(new[] { '=' }, 2)[1];
 
                             // Keys are matched case-insensitively and values are not. Unknown keys
                             // are ignored, and a repeated key keeps its last value.
