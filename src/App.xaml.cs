@@ -23,6 +23,7 @@ namespace SPSInstaller
                 // Otherwise just run normal
                 if (e.Args.Length > 0)
                 {
+                    int exitCode = 1;
                     try
                     {
                         string clientKey = null;
@@ -97,6 +98,7 @@ namespace SPSInstaller
                         // reach the log.
                         log.write($"installmode = {installMode} path = {path} isdev={isDev} clientkey={(clientKey == null ? "" : "***")} suppliedkey={(suppliedKey == null ? "" : "***")} ip={ip} secondaryip={secondaryIp} idcred={(idCred == null ? "" : "***")} tenid={tenId}");
                         CDM_installer.instull(path, installMode, isDev, clientKey, suppliedKey, ip, secondaryIp, idCred, tenId);
+                        exitCode = 0;
                     }
                     catch (Exception ex)
                     {
@@ -104,9 +106,10 @@ namespace SPSInstaller
                     }
                     finally
                     {
-                        // The exit code is 1 whether the install succeeded or failed. Without this
-                        // exit the process would stay alive with no window open.
-                        Environment.Exit(1);
+                        // The exit code is 0 when the install ran and 1 when it stopped with an error;
+                        // the configuration steps log their own errors. Without this exit the process
+                        // would stay alive with no window open.
+                        Environment.Exit(exitCode);
                     }
                 }
             }
