@@ -17,11 +17,12 @@ namespace SPSInstaller
         /// </summary>
         public static void start()
         {
+            Microsoft.Win32.RegistryKey sKey = null;
             try
             {
                 // Opened writable; a missing key gives null and the next line throws into the
                 // outer catch.
-                Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
+                sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
                 string strinstalldir = (string)sKey.GetValue("installdir");
                 // Convert.ToInt32 maps a missing value (null) to 0, so an absent version counts as
                 // not installed.
@@ -95,6 +96,12 @@ namespace SPSInstaller
             {
                 log.write("Error with configuration menu->" + e.ToString());
             }
+            finally
+            {
+                // Closes the key on a client-only install or after an error; closing it again after
+                // the master block does nothing.
+                if (sKey != null) sKey.Close();
+            }
         }
 
         /// <summary>
@@ -129,9 +136,11 @@ namespace SPSInstaller
             {
                 // Any remote failure (host unreachable, key or value absent) is swallowed and
                 // leaves sKey1 null.
-                Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, hostedDomain);
-                Microsoft.Win32.RegistryKey sKeyRemote = remoteKey.OpenSubKey(@"software\iam cloud\Server password transmission", false);
-                sKey1 = (string)sKeyRemote.GetValue("clientkey");
+                using (Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, hostedDomain))
+                using (Microsoft.Win32.RegistryKey sKeyRemote = remoteKey.OpenSubKey(@"software\iam cloud\Server password transmission", false))
+                {
+                    sKey1 = (string)sKeyRemote.GetValue("clientkey");
+                }
             }
             catch (Exception)
             {
@@ -149,6 +158,7 @@ namespace SPSInstaller
             sKey.SetValue("clientkey", (CDM_installer.clientkey ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.SetValue("dcname", (System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.SetValue("masterdc", (hostedDomain ?? ""), Microsoft.Win32.RegistryValueKind.String);
+            sKey.Close();
         }
 
         private static void Form5()
@@ -156,6 +166,7 @@ namespace SPSInstaller
             Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
             string res = CDM_installer.suppliedkey ?? "";
             sKey.SetValue("suppliedkey", res, Microsoft.Win32.RegistryValueKind.String);
+            sKey.Close();
         }
 
         private static void Form2()
@@ -168,6 +179,7 @@ namespace SPSInstaller
             sKey.SetValue("idcred", regidcred, Microsoft.Win32.RegistryValueKind.String);
             string regtenid = CDM_installer.tenid ?? "";
             sKey.SetValue("tenid", regtenid, Microsoft.Win32.RegistryValueKind.String);
+            sKey.Close();
         }
 
 
