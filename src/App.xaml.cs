@@ -97,7 +97,7 @@ namespace SPSInstaller
                         // Keys and the credential are logged only as "***" or empty, so they never
                         // reach the log.
                         log.write($"installmode = {installMode} path = {path} isdev={isDev} clientkey={(clientKey == null ? "" : "***")} suppliedkey={(suppliedKey == null ? "" : "***")} ip={ip} secondaryip={secondaryIp} idcred={(idCred == null ? "" : "***")} tenid={tenId}");
-                        CDM_installer.instull(path, installMode, isDev, clientKey, suppliedKey, ip, secondaryIp, idCred, tenId);
+                        CDM_installer.install(path, installMode, isDev, clientKey, suppliedKey, ip, secondaryIp, idCred, tenId);
                         exitCode = 0;
                     }
                     catch (Exception ex)

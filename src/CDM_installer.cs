@@ -19,7 +19,7 @@ namespace SPSInstaller
         /// installMode 0 installs the client, 1 the master and 2 both. Nothing is caught here: the
         /// caller logs a failure.
         /// </summary>
-        public static void instull(string path, int installMode, bool isDev, string clientKey, string suppliedKey, string ip, string secondaryIp, string idCred, string tenId)
+        public static void install(string path, int installMode, bool isDev, string clientKey, string suppliedKey, string ip, string secondaryIp, string idCred, string tenId)
         {
             clientkey = clientKey;
             suppliedkey = suppliedKey;

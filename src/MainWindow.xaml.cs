@@ -18,7 +18,7 @@ namespace SPSInstaller
             try
             {
                 // An empty field is passed as null, as App does with an empty argument.
-                CDM_installer.instull(path.Text, installMode.SelectedIndex, isDev.IsChecked == true,
+                CDM_installer.install(path.Text, installMode.SelectedIndex, isDev.IsChecked == true,
                     NullIfEmpty(clientKey.Text), NullIfEmpty(suppliedKey.Text), NullIfEmpty(ip.Text),
                     NullIfEmpty(secondaryIp.Text), NullIfEmpty(idCred.Text), NullIfEmpty(tenId.Text));
             }

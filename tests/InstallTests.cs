@@ -31,7 +31,7 @@ namespace SPSInstaller.Tests
         [Fact]
         public void MasterInstallWritesItsValuesEnablesMsmqAndShowsTheDnsRecord()
         {
-            CDM_installer.instull(installDir, 1, true, "ck", "sk", "192.0.2.5", "192.0.2.6", "cred", "tenant");
+            CDM_installer.install(installDir, 1, true, "ck", "sk", "192.0.2.5", "192.0.2.6", "cred", "tenant");
 
             Assert.True(Directory.Exists(installDir));
             using (var key = Key())
@@ -56,7 +56,7 @@ namespace SPSInstaller.Tests
         [Fact]
         public void ClientInstallStoresTheClientKeyAndMasterName()
         {
-            CDM_installer.instull(installDir, 0, false, "ck", null, "192.0.2.5", null, null, null);
+            CDM_installer.install(installDir, 0, false, "ck", null, "192.0.2.5", null, null, null);
 
             using (var key = Key())
             {
@@ -77,7 +77,7 @@ namespace SPSInstaller.Tests
             using (var key = Registry.LocalMachine.CreateSubKey(KeyName))
                 key.SetValue("hashpushenabled", "true");
 
-            CDM_installer.instull(installDir, 2, false, "ck", "sk", "192.0.2.5", null, null, null);
+            CDM_installer.install(installDir, 2, false, "ck", "sk", "192.0.2.5", null, null, null);
 
             using (var key = Key())
             {
