@@ -71,19 +71,19 @@ namespace SPSInstaller
                     }
                     if (pushhashes != "true")
                     {
-                        Form4();
+                        LogDnsRecord();
                     }
-                    // Form2 and Form5 open their own handles, so closing this one first does not
-                    // affect them.
+                    // WriteMasterSettings and WriteSuppliedKey open their own handles, so closing this
+                    // one first does not affect them.
                     sKey.Close();
-                    Form2();
-                    Form5();
+                    WriteMasterSettings();
+                    WriteSuppliedKey();
                 }
                 // Runs after the master block, so a machine with both versions also writes the
                 // client key and master DC name.
                 if (clientversion > 0 && pushhashes != "true")
                 {
-                    Form3();
+                    StoreClientKey();
                 }
                 if (masterversion <= 0 && clientversion <= 0)
                 {
@@ -108,7 +108,7 @@ namespace SPSInstaller
         /// Fetches the client key from the master host named in the derived DNS record and stores
         /// it locally along with the domain and master name.
         /// </summary>
-        private static void Form3()
+        private static void StoreClientKey()
         {
             // Clientkey window
             string hostedDomain;
@@ -125,7 +125,7 @@ namespace SPSInstaller
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("IAC");
             // Three hash bytes as hex give six characters, e.g. "IAC" + "1A2B3C" + ".corp.local";
-            // Form4 builds the same name so both must stay in step.
+            // LogDnsRecord builds the same name so both must stay in step.
             for (int i = 0; i < 3; i++)
             {
                 sb.Append(hash[i].ToString("X2"));
@@ -161,7 +161,7 @@ namespace SPSInstaller
             sKey.Close();
         }
 
-        private static void Form5()
+        private static void WriteSuppliedKey()
         {
             Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
             string res = CDM_installer.suppliedkey ?? "";
@@ -169,7 +169,7 @@ namespace SPSInstaller
             sKey.Close();
         }
 
-        private static void Form2()
+        private static void WriteMasterSettings()
         {
             Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
             sKey.SetValue("ip", (CDM_installer.ip ?? ""), Microsoft.Win32.RegistryValueKind.String);
@@ -184,9 +184,10 @@ namespace SPSInstaller
 
 
         /// <summary>
-        /// Prints the DNS A record the administrator must create, built the same way as in Form3.
+        /// Logs the DNS A record the administrator must create, built the same way as in
+        /// StoreClientKey.
         /// </summary>
-        private static void Form4()
+        private static void LogDnsRecord()
         {
             try
             {
