@@ -111,8 +111,8 @@ namespace SPSInstaller
         private static void StoreClientKey()
         {
             // Clientkey window
-            string hostedDomain;
-            string sKey1 = null;
+            string masterHost;
+            string remoteClientKey = null;
             System.Security.Cryptography.MD5CryptoServiceProvider md5 =
                     new System.Security.Cryptography.MD5CryptoServiceProvider();
             // A machine outside a domain returns an empty name, which yields just the prefix, the
@@ -131,24 +131,24 @@ namespace SPSInstaller
                 sb.Append(hash[i].ToString("X2"));
             }
             sb.Append("." + hosteddomain);
-            hostedDomain = sb.ToString();
+            masterHost = sb.ToString();
             try
             {
                 // Any remote failure (host unreachable, key or value absent) is swallowed and
-                // leaves sKey1 null.
-                using (Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, hostedDomain))
+                // leaves remoteClientKey null.
+                using (Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, masterHost))
                 using (Microsoft.Win32.RegistryKey sKeyRemote = remoteKey.OpenSubKey(@"software\iam cloud\Server password transmission", false))
                 {
-                    sKey1 = (string)sKeyRemote.GetValue("clientkey");
+                    remoteClientKey = (string)sKeyRemote.GetValue("clientkey");
                 }
             }
             catch (Exception)
             {
             }
             // A key already set on CDM_installer wins; the remote key is only a fallback.
-            CDM_installer.clientkey = CDM_installer.clientkey ?? sKey1;
+            CDM_installer.clientkey = CDM_installer.clientkey ?? remoteClientKey;
 
-            if (CDM_installer.clientkey != sKey1 && sKey1 != null)
+            if (CDM_installer.clientkey != remoteClientKey && remoteClientKey != null)
             {
                 log.write("Keys do not match. Hope You know what You are doing.");
             }
@@ -157,7 +157,7 @@ namespace SPSInstaller
             // Null values are written as empty strings because SetValue rejects null.
             sKey.SetValue("clientkey", (CDM_installer.clientkey ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.SetValue("dcname", (System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName ?? ""), Microsoft.Win32.RegistryValueKind.String);
-            sKey.SetValue("masterdc", (hostedDomain ?? ""), Microsoft.Win32.RegistryValueKind.String);
+            sKey.SetValue("masterdc", (masterHost ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.Close();
         }
 
@@ -205,7 +205,7 @@ namespace SPSInstaller
                 }
 
                 sb.Append("." + hosteddomain);
-                string hostDomain = sb.ToString();
+                string masterHost = sb.ToString();
 
                 var hostName = System.Net.Dns.GetHostName();
                 var ipAddress = "?";
@@ -219,7 +219,7 @@ namespace SPSInstaller
                         ipAddress = ip.ToString();
                     }
                 }
-                log.write("Please create an internal A record in your internal DNS for \"" + hostDomain + "\"  to resolve to the internal IP address of this server.(" + ipAddress + "). If your server is multi-homed, please use the IP that is internally resolvable.");
+                log.write("Please create an internal A record in your internal DNS for \"" + masterHost + "\"  to resolve to the internal IP address of this server.(" + ipAddress + "). If your server is multi-homed, please use the IP that is internally resolvable.");
             }
             catch (Exception e)
             {
