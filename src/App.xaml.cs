@@ -71,7 +71,7 @@ namespace SPSInstaller
                                     break;
                                 case "isdev":
                                     // Only the exact value "1" turns this on.
-                                    isDev = value == "1" ? true : false;
+                                    isDev = value == "1";
                                     break;
                                 case "clientkey":
                                     clientKey = string.IsNullOrEmpty(value) ? null : value;

@@ -164,8 +164,7 @@ namespace SPSInstaller
         private static void WriteSuppliedKey()
         {
             Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
-            string res = CDM_installer.suppliedkey ?? "";
-            sKey.SetValue("suppliedkey", res, Microsoft.Win32.RegistryValueKind.String);
+            sKey.SetValue("suppliedkey", (CDM_installer.suppliedkey ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.Close();
         }
 
@@ -173,12 +172,9 @@ namespace SPSInstaller
         {
             Microsoft.Win32.RegistryKey sKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\iam cloud\Server password transmission", true);
             sKey.SetValue("ip", (CDM_installer.ip ?? ""), Microsoft.Win32.RegistryValueKind.String);
-            string regsubnet = CDM_installer.secondaryip ?? "";
-            sKey.SetValue("secondaryip", regsubnet, Microsoft.Win32.RegistryValueKind.String);
-            string regidcred = CDM_installer.idcred ?? "";
-            sKey.SetValue("idcred", regidcred, Microsoft.Win32.RegistryValueKind.String);
-            string regtenid = CDM_installer.tenid ?? "";
-            sKey.SetValue("tenid", regtenid, Microsoft.Win32.RegistryValueKind.String);
+            sKey.SetValue("secondaryip", (CDM_installer.secondaryip ?? ""), Microsoft.Win32.RegistryValueKind.String);
+            sKey.SetValue("idcred", (CDM_installer.idcred ?? ""), Microsoft.Win32.RegistryValueKind.String);
+            sKey.SetValue("tenid", (CDM_installer.tenid ?? ""), Microsoft.Win32.RegistryValueKind.String);
             sKey.Close();
         }
 
